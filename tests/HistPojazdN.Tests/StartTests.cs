@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -39,6 +41,35 @@ namespace HistPojazdN.Tests
             }
 
             Assert.False(windowSeen);
+        }
+
+        [Fact]
+        public void ProgramEndsWhenNoBrowserCanBeStarted()
+        {
+            var info = new ProcessStartInfo("mono",
+                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HistPojazdN.exe") + "\" " + Encrypt("WA 1234|WVWZZZ1JZXW000001|03.02.2001"))
+            {
+                UseShellExecute = false
+            };
+            // The test's own folder holds neither a browser nor WebView2Setup.exe. The window's bounds
+            // go to a registry under a home of the test's own.
+            string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            info.EnvironmentVariables["WEBVIEW2_BROWSER_EXECUTABLE_FOLDER"] = AppDomain.CurrentDomain.BaseDirectory;
+            info.EnvironmentVariables["HOME"] = home;
+            try
+            {
+                using (Process program = Process.Start(info))
+                {
+                    bool ended = program.WaitForExit(60000);
+                    if (!ended) program.Kill();
+                    Assert.True(ended);
+                    Assert.Equal(0, program.ExitCode);
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(home)) Directory.Delete(home, true);
+            }
         }
     }
 }
