@@ -4,4 +4,5 @@
 set -eu
 cd "$(dirname "$0")"
 dotnet build src -v q -nologo >/dev/null
-MONO_IOMAP=all exec mono src/bin/Debug/net48/HistPojazdN.exe "$@"
+. stubs/HistoriaPojazdu/start-service.sh
+MONO_IOMAP=all mono src/bin/Debug/net48/HistPojazdN.exe "$@"

@@ -15,4 +15,5 @@ fi
 
 export MONO_IOMAP=all
 dotnet build tests/HistPojazdN.Tests
+. stubs/HistoriaPojazdu/start-service.sh
 xvfb-run -a dotnet test tests/HistPojazdN.Tests --no-build

@@ -257,6 +257,11 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
 
+        public WebView2()
+        {
+            BackgroundImageLayout = ImageLayout.None;
+        }
+
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
             if (CoreWebView2 != null) return;

@@ -2,74 +2,66 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Windows.Forms;
 using Xunit;
 
 namespace HistPojazdN.Tests
 {
+    /// <summary>
+    /// The built program, run under Mono as the calling program runs it.
+    /// </summary>
     public class StartTests
     {
-        private static readonly Type ProgramType = typeof(MyForm).Assembly.GetType("HistPojazdN.Program");
-
         private static string Encrypt(string text)
         {
-            string key = (string)ProgramType.GetField("DEF_BELDAVIA_CRYPTSTRINGKEY",
-                BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
+            string key = (string)typeof(MyForm).Assembly.GetType("HistPojazdN.Program")
+                .GetField("DEF_BELDAVIA_CRYPTSTRINGKEY", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
             return new TToolsCrypto(key).fncEncryptString(text);
         }
 
-        [Fact]
-        public void PayloadOfOtherThanThreeFieldsEndsWithNoWindow()
-        {
-            bool windowSeen = false;
-            EventHandler onIdle = (s, e) =>
-            {
-                windowSeen = true;
-                foreach (Form form in Application.OpenForms) form.Close();
-            };
-            Application.Idle += onIdle;
-            try
-            {
-                MethodInfo start = ProgramType.GetMethod("StartMainApp", BindingFlags.NonPublic | BindingFlags.Static);
-                start.Invoke(null, new object[] { new[] { Encrypt("WA 1234|WVWZZZ1JZXW000001") } });
-                // With no argument, the built-in sample is decoded: it is not three fields either.
-                start.Invoke(null, new object[] { new string[0] });
-            }
-            finally
-            {
-                Application.Idle -= onIdle;
-            }
-
-            Assert.False(windowSeen);
-        }
-
-        [Fact]
-        public void ProgramEndsWhenNoBrowserCanBeStarted()
+        /// <summary>
+        /// The program's exit code, or null when it has not ended by itself within half a minute. The
+        /// window's bounds go to a registry under a home of the run's own.
+        /// </summary>
+        private static int? Run(string payload, string browserFolder = null)
         {
             var info = new ProcessStartInfo("mono",
-                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HistPojazdN.exe") + "\" " + Encrypt("WA 1234|WVWZZZ1JZXW000001|03.02.2001"))
+                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "HistPojazdN.exe") + "\" " + payload)
             {
                 UseShellExecute = false
             };
-            // The test's own folder holds neither a browser nor WebView2Setup.exe. The window's bounds
-            // go to a registry under a home of the test's own.
             string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            info.EnvironmentVariables["WEBVIEW2_BROWSER_EXECUTABLE_FOLDER"] = AppDomain.CurrentDomain.BaseDirectory;
             info.EnvironmentVariables["HOME"] = home;
+            if (browserFolder != null) info.EnvironmentVariables["WEBVIEW2_BROWSER_EXECUTABLE_FOLDER"] = browserFolder;
             try
             {
                 using (Process program = Process.Start(info))
                 {
-                    bool ended = program.WaitForExit(60000);
-                    if (!ended) program.Kill();
-                    Assert.True(ended);
-                    Assert.Equal(0, program.ExitCode);
+                    if (program.WaitForExit(30000)) return program.ExitCode;
+                    program.Kill();
+                    return null;
                 }
             }
             finally
             {
                 if (Directory.Exists(home)) Directory.Delete(home, true);
             }
+        }
+
+        [Fact]
+        public void PayloadOfOtherThanThreeFieldsEndsWithNoWindow()
+        {
+            // A window would start the browser and stay open.
+            Assert.Equal(0, Run(Encrypt("WA 1234|WVWZZZ1JZXW000001")));
+            Assert.Equal(0, Run(Encrypt("WA 1234|WVWZZZ1JZXW000001|03.02.2001|x")));
+            // With no argument, the built-in sample is decoded: it is not three fields either.
+            Assert.Equal(0, Run(""));
+        }
+
+        [Fact]
+        public void ProgramEndsWhenNoBrowserCanBeStarted()
+        {
+            // The test's own folder holds neither a browser nor WebView2Setup.exe.
+            Assert.Equal(0, Run(Encrypt("WA 1234|WVWZZZ1JZXW000001|03.02.2001"), AppDomain.CurrentDomain.BaseDirectory));
         }
     }
 }
