@@ -59,6 +59,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly WinForms.WebView2 _owner;
         private readonly SynchronizationContext _ui;
         private readonly string _profile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly string _downloadFolder;
         private readonly ClientWebSocket _socket = new ClientWebSocket();
         private readonly SemaphoreSlim _sending = new SemaphoreSlim(1);
         private readonly ConcurrentDictionary<int, TaskCompletionSource<JObject>> _calls
@@ -76,6 +77,7 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2(WinForms.WebView2 owner)
         {
             _owner = owner;
+            _downloadFolder = Path.Combine(_profile, "downloads");
             _ui = SynchronizationContext.Current ?? new SynchronizationContext();
         }
 
@@ -109,7 +111,7 @@ namespace Microsoft.Web.WebView2.Core
             Task receiving = ReceiveAsync();
             await CallAsync("Page.enable");
             await CallAsync("Page.setDownloadBehavior",
-                new { behavior = "allowAndName", downloadPath = Path.Combine(_profile, "downloads") });
+                new { behavior = "allowAndName", downloadPath = _downloadFolder });
         }
 
         internal void Close()
@@ -236,7 +238,7 @@ namespace Microsoft.Web.WebView2.Core
                         if ((string)args["state"] == "completed" && _downloads.TryRemove((string)args["guid"], out done))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(done.ResultFilePath));
-                            File.Move(Path.Combine(_profile, "downloads", (string)args["guid"]), done.ResultFilePath);
+                            File.Move(Path.Combine(_downloadFolder, (string)args["guid"]), done.ResultFilePath);
                         }
                         break;
                 }
