@@ -112,8 +112,7 @@ namespace HistPojazdN
         /// </summary>
         private async Task InitWebViewAsync()
         {
-            bool success = await TryInitializeWebViewAsync();
-            if (success) return;
+            if (await TryInitializeWebViewAsync()) return;
 
             string setupPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebView2Setup.exe");
             if (File.Exists(setupPath))
@@ -134,8 +133,7 @@ namespace HistPojazdN
                 catch { /* ignore errors */ }
             }
 
-            bool success2 = await TryInitializeWebViewAsync();
-            if (!success2)
+            if (!await TryInitializeWebViewAsync())
             {
                 Application.Exit();
             }
