@@ -114,7 +114,7 @@ namespace HistPojazdN
         {
             if (await TryInitializeWebViewAsync()) return;
 
-            string setupPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebView2Setup.exe");
+            string setupPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Program.EVERGREEN_SETUP);
             if (File.Exists(setupPath))
             {
                 try

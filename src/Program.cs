@@ -12,7 +12,7 @@ namespace HistPojazdN
     /// </summary>
     static class Program
     {
-        private const string EVERGREEN_SETUP = "WebView2Setup.exe";
+        internal const string EVERGREEN_SETUP = "WebView2Setup.exe";
         private const string DEF_BELDAVIA_CRYPTSTRINGKEY
             = "CRYPT_STRING_KEY_PLACEHOLDER";
         private const string EXAMPLE_ENCRYPTED
